@@ -906,9 +906,9 @@ namespace MysqlChart
                 // 计算图标+文字的总宽度，整体居中
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-                string text = btn.Tag as string;
-                if (string.IsNullOrEmpty(text)) return;
-                SizeF txtSize = g.MeasureString(text, btn.Font);
+                string caption = btn.Tag as string;
+                if (string.IsNullOrEmpty(caption)) return;
+                SizeF txtSize = g.MeasureString(caption, btn.Font);
                 int iconW = 22; // 图标区域宽度
                 int textX = iconW;
                 int totalW = iconW + (int)Math.Ceiling(txtSize.Width);

@@ -16,7 +16,14 @@ namespace MysqlChart
             // JIT-compiled, so MainForm and MySqlConnector types are only referenced after this
             // line.
             AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
+            Start();
+        }
 
+        // Kept out of Main and never inlined: loading MainForm loads the types of its fields,
+        // which come from the bundled libraries.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void Start()
+        {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Both test modes exit once done instead of entering the message loop.
