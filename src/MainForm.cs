@@ -546,26 +546,26 @@ namespace MysqlChart
             btnApplyCalc.Click += (s, e) => ApplyCalc();
             calcPanel.Controls.Add(btnApplyCalc);
             btnClearCalc = MakeSmallButton("清除运算");
-            btnClearCalc.Location = new Point(490, 6);
+            btnClearCalc.Location = new Point(566, 6);
             btnClearCalc.Size = new Size(92, 30);
             btnClearCalc.BackColor = Color.FromArgb(127, 140, 141);
             btnClearCalc.Click += (s, e) => ClearCalcSeries();
             calcPanel.Controls.Add(btnClearCalc);
 
             btnLegend = MakeSmallButton("隐藏图例");
-            btnLegend.Location = new Point(588, 6);
+            btnLegend.Location = new Point(664, 6);
             btnLegend.Size = new Size(92, 30);
             btnLegend.BackColor = Color.FromArgb(52, 73, 94);
             btnLegend.Click += (s, e) => ToggleLegend();
             calcPanel.Controls.Add(btnLegend);
             btnSettings = MakeSmallButton("图表设置");
-            btnSettings.Location = new Point(686, 6);
+            btnSettings.Location = new Point(762, 6);
             btnSettings.Size = new Size(92, 30);
             btnSettings.BackColor = Color.FromArgb(52, 73, 94);
             btnSettings.Click += (s, e) => OpenChartSettings();
             calcPanel.Controls.Add(btnSettings);
             btnCross = MakeSmallButton("隐藏十字线");
-            btnCross.Location = new Point(786, 6);
+            btnCross.Location = new Point(862, 6);
             btnCross.Size = new Size(104, 30);
             btnCross.BackColor = Color.FromArgb(52, 73, 94);
             btnCross.Click += (s, e) => ToggleCross();
@@ -946,7 +946,7 @@ namespace MysqlChart
                 // 画文字
                 using (SolidBrush brush = new SolidBrush(btn.ForeColor))
                 {
-                    g.DrawString(text, btn.Font, brush, startX + textX, (btn.ClientSize.Height - txtSize.Height) / 2);
+                    g.DrawString(caption, btn.Font, brush, startX + textX, (btn.ClientSize.Height - txtSize.Height) / 2);
                 }
             };
             return b;
@@ -2227,7 +2227,8 @@ namespace MysqlChart
         private void OpenChartSettings()
         {
             ChartSettingsForm dlg = new ChartSettingsForm(chart, lblChartTitle, this);
-            dlg.ShowDialog(this);
+            if (dlg.ShowDialog(this) == DialogResult.OK)
+                RenderLegend();
         }
 
         private void ApplyCalc()
@@ -2349,6 +2350,7 @@ namespace MysqlChart
             }
             if (calcSeriesNames.Count > 0)
                 SetStatus("已生成运算曲线: " + calc, false);
+            RenderLegend();
         }
 
         // 根据 calcName 返回运算结果，seriesName 返回名称
@@ -2635,6 +2637,7 @@ namespace MysqlChart
             }
             calcSeriesNames.Clear();
             SetStatus("已清除运算曲线", false);
+            RenderLegend();
         }
 
         // ================================================================
