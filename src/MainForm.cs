@@ -600,6 +600,8 @@ namespace MysqlChart
             chart.Legends["legend"].BorderWidth = 1;
             chart.Legends["legend"].Alignment = StringAlignment.Near;
             right.Controls.Add(chart);
+            // Docked last, so the fill takes only the space below the title, legend and calculation bars.
+            chart.BringToFront();
             SetupLegendDrag();
             chart.MouseMove += Chart_MouseMove;
             chart.MouseClick += Chart_MouseClick;

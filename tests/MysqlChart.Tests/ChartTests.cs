@@ -93,7 +93,7 @@ namespace MysqlChart.Tests
                 Assert.NotNull(tip);
                 Assert.Equal(new[] { "曲线:", "DataValue", "X:", "2026-03-01 08:00:00", "Y:", "20", "序号:", "0" },
                     tip.Controls[0].Controls.Cast<Control>().Select(c => c.Text));
-                Raise(chart, "OnMouseClick", Mouse(plot.Right - 2, plot.Top + 2));
+                Raise(chart, "OnMouseClick", Mouse(plot.Left + 2, plot.Top + 2));
                 Assert.Null(ui.Get<Form>("floatTip"));
                 Assert.False(tip.Visible);
             }

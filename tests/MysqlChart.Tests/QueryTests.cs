@@ -142,6 +142,7 @@ namespace MysqlChart.Tests
                 ChartArea area = chart.ChartAreas["main"];
                 Assert.Equal(new[] { "Time", "数值", "yyyy-MM-dd HH:mm:ss" }, new[] { area.AxisX.Title, area.AxisY.Title, area.AxisX.LabelStyle.Format });
                 Assert.Equal("mixer_runtime 曲线图", ui.Get<Label>("lblChartTitle").Text);
+                Assert.Equal(ui.Get<Label>("lblChartTitle").Bottom, chart.Top);
                 Assert.Equal("绘制完成: 表 mixer_runtime, X 轴 Time, 曲线 2 条", ui.Status);
                 Assert.True(ui.Get<Panel>("legendBar").Visible);
                 Assert.Equal(2, ui.Get<FlowLayoutPanel>("legendFlow").Controls.Count);
