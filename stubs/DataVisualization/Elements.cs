@@ -46,7 +46,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         protected override void InsertItem(int index, T item) { item.Owner = owner; base.InsertItem(index, item); owner.Invalidate(); }
-        protected override void SetItem(int index, T item) { item.Owner = owner; base.SetItem(index, item); owner.Invalidate(); }
         protected override void RemoveItem(int index) { base.RemoveItem(index); owner.Invalidate(); }
         protected override void ClearItems() { base.ClearItems(); owner.Invalidate(); }
     }
