@@ -1740,6 +1740,7 @@ namespace MysqlChart
             if (rows.Count == 0)
             {
                 SetStatus("没有符合条件的数据", true);
+                RenderLegend();
                 return;
             }
 

@@ -163,10 +163,12 @@ namespace MysqlChart.Tests
         {
             using (Ui ui = new Ui())
             {
+                ui.Plot("mixer_runtime", "Id", "DataValue");
                 Rule(ui, "Id", ">", "1000", "AND");
                 ui.Plot("mixer_runtime", "Id", "DataValue");
                 Assert.Equal("没有符合条件的数据", ui.Status);
                 Assert.Empty(ui.Get<Chart>("chart").Series);
+                Assert.False(ui.Get<Panel>("legendBar").Visible);
 
                 ui.Plot("mixer_runtime", "Id");
                 ui.Get<ComboBox>("cmbX").SelectedIndex = -1;
