@@ -161,8 +161,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
             }
             category &= !time;
 
+            // Turned labels stand closer together than level ones.
+            float xSpacing = ax.LabelStyle.Angle != 0 ? 36 : 110;
             // First pass: scales from the whole area, to measure the labels that set the margins.
-            AxisScale sx = new AxisScale(Series, ax, x0, x1, time, category, false, a.Width - 100, ax.LabelStyle.Angle != 0 ? 36 : 110);
+            AxisScale sx = new AxisScale(Series, ax, x0, x1, time, category, false, a.Width - 100, xSpacing);
             AxisScale sy = new AxisScale(Series, ay, y0, y1, false, false, true, a.Height - 100, 40);
             SizeF xl = MaxLabelSize(g, sx), yl = MaxLabelSize(g, sy);
             double rad = Math.Abs(ax.LabelStyle.Angle) * Math.PI / 180;
@@ -176,7 +178,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             RectangleF plot = new RectangleF(a.X + left, a.Y + 12, a.Width - left - right, a.Height - 12 - bottom);
             if (plot.Width < 10 || plot.Height < 10) return;
 
-            sx = new AxisScale(Series, ax, x0, x1, time, category, false, plot.Width, ax.LabelStyle.Angle != 0 ? 36 : 110);
+            sx = new AxisScale(Series, ax, x0, x1, time, category, false, plot.Width, xSpacing);
             sy = new AxisScale(Series, ay, y0, y1, false, false, true, plot.Height, 40);
             sx.P0 = plot.Left; sx.P1 = plot.Right;
             sy.P0 = plot.Bottom; sy.P1 = plot.Top;
