@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using Xunit;
@@ -13,11 +12,6 @@ namespace MysqlChart.Tests
     // Jobs 9-14: legend, crosshair, point tip, chart settings, saving the image, layout.
     public class ChartTests
     {
-        private static void Raise(Control c, string handler, EventArgs e)
-        {
-            c.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
-        }
-
         private static MouseEventArgs Mouse(float x, float y) { return new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0); }
 
         private static Ui Plotted()
@@ -60,20 +54,20 @@ namespace MysqlChart.Tests
                     using (Bitmap b = new Bitmap(png))
                         return Enumerable.Range((int)plot.Top + 2, 40).Count(y => b.GetPixel((int)mid.X, y).R < 200);
                 };
-                Raise(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
+                Ui.Invoke(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
                 Assert.Equal(mid, ui.Get<PointF>("crossPos"));
                 Assert.True(crossPixels() > 10);
-                Raise(chart, "OnMouseMove", Mouse(plot.Left - 5, mid.Y));
+                Ui.Invoke(chart, "OnMouseMove", Mouse(plot.Left - 5, mid.Y));
                 Assert.Equal(-1, ui.Get<PointF>("crossPos").X);
 
-                Raise(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
+                Ui.Invoke(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
                 ui.Click("btnCross");
                 Assert.Equal("显示十字线", ui.Get<Button>("btnCross").Text);
                 Assert.Equal(0, crossPixels());
-                Raise(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
+                Ui.Invoke(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
                 Assert.Equal(0, crossPixels());
                 ui.Click("btnCross");
-                Raise(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
+                Ui.Invoke(chart, "OnMouseMove", Mouse(mid.X, mid.Y));
                 Assert.True(crossPixels() > 10);
             }
         }
@@ -88,12 +82,12 @@ namespace MysqlChart.Tests
                 // The first point sits on the plot's left edge.
                 int x = (int)Math.Round(plot.Left);
                 int y = Enumerable.Range((int)plot.Top, (int)plot.Height).First(v => chart.HitTest(x, v).ChartElementType == ChartElementType.DataPoint);
-                Raise(chart, "OnMouseClick", Mouse(x, y));
+                Ui.Invoke(chart, "OnMouseClick", Mouse(x, y));
                 Form tip = ui.Get<Form>("floatTip");
                 Assert.NotNull(tip);
                 Assert.Equal(new[] { "曲线:", "DataValue", "X:", "2026-03-01 08:00:00", "Y:", "20", "序号:", "0" },
                     tip.Controls[0].Controls.Cast<Control>().Select(c => c.Text));
-                Raise(chart, "OnMouseClick", Mouse(plot.Left + 2, plot.Top + 2));
+                Ui.Invoke(chart, "OnMouseClick", Mouse(plot.Left + 2, plot.Top + 2));
                 Assert.Null(ui.Get<Form>("floatTip"));
                 Assert.False(tip.Visible);
             }
@@ -186,9 +180,9 @@ namespace MysqlChart.Tests
 
                 Action<int> drag = dx =>
                 {
-                    Raise(splitter, "OnMouseDown", Mouse(2, 10));
-                    Raise(splitter, "OnMouseMove", Mouse(2 + dx, 10));
-                    Raise(splitter, "OnMouseUp", Mouse(2 + dx, 10));
+                    Ui.Invoke(splitter, "OnMouseDown", Mouse(2, 10));
+                    Ui.Invoke(splitter, "OnMouseMove", Mouse(2 + dx, 10));
+                    Ui.Invoke(splitter, "OnMouseUp", Mouse(2 + dx, 10));
                 };
                 drag(100);
                 Assert.Equal(480, left.Width);

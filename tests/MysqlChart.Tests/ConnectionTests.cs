@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -80,8 +79,7 @@ namespace MysqlChart.Tests
 
                 db.SelectedIndex = -1;
                 db.Text = Db.Name;
-                typeof(ComboBox).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(db, new object[] { new KeyEventArgs(Keys.Return) });
+                Ui.Invoke(db, "OnKeyDown", new KeyEventArgs(Keys.Return));
                 Assert.Equal(new[] { "mixer_runtime", "quality_batch" }, Items(tables));
             }
         }
