@@ -146,8 +146,10 @@ namespace MysqlChart
                 int rowIdx = dgvSeries.Rows.Add();
                 dgvSeries.Rows[rowIdx].Cells[0].Value = s.Name;
                 // Color.Name gives the known-colour name for named colours, so that it can match
-                // an entry in the colour list.
-                dgvSeries.Rows[rowIdx].Cells[1].Value = s.Color.Name;
+                // an entry in the colour list. An empty or ARGB colour has a hex Name that is not
+                // in the list, so its cell stays empty and ApplyAndClose leaves the colour alone.
+                if (((DataGridViewComboBoxColumn)dgvSeries.Columns[1]).Items.Contains(s.Color.Name))
+                    dgvSeries.Rows[rowIdx].Cells[1].Value = s.Color.Name;
                 dgvSeries.Rows[rowIdx].Cells[2].Value = s.BorderWidth.ToString();
                 // Each value must be one of the strings added to the matching combo column. Both
                 // helpers map anything unrecognised to their default entry.

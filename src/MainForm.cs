@@ -92,7 +92,7 @@ namespace MysqlChart
                 if (h < 700) h = 700;
                 Width = w;
                 Height = h;
-                StartPosition = FormStartPosition.CenterScreen;
+                CenterToScreen();
             }
             catch { }
         }
@@ -1656,7 +1656,9 @@ namespace MysqlChart
             MySqlConnection conn = null;
             try
             {
-                conn = OpenConn();
+                // OpenConn reads the text boxes and may show a message box, so it runs on the UI
+                // thread while this worker waits.
+                conn = (MySqlConnection)Invoke(new Func<MySqlConnection>(OpenConn));
                 if (conn == null) return;
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -1989,8 +1991,9 @@ namespace MysqlChart
         {
             try
             {
-                // Old legend items are discarded each time; the bar always mirrors chart.Series,
-                // including calculation series.
+                // Old legend items are disposed and removed each time; the bar always mirrors
+                // chart.Series, including calculation series.
+                for (int i = legendFlow.Controls.Count - 1; i >= 0; i--) legendFlow.Controls[i].Dispose();
                 legendFlow.Controls.Clear();
                 // 色块 + 曲线名
                 foreach (Series s in chart.Series)
@@ -2232,6 +2235,7 @@ namespace MysqlChart
             ChartSettingsForm dlg = new ChartSettingsForm(chart, lblChartTitle, this);
             if (dlg.ShowDialog(this) == DialogResult.OK)
                 RenderLegend();
+            dlg.Dispose();
         }
 
         private void ApplyCalc()

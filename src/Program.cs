@@ -190,11 +190,18 @@ namespace MysqlChart
             File.WriteAllText(outPath, sb.ToString(), new System.Text.UTF8Encoding(false));
         }
 
+        // Libraries already loaded from the resources, by file name, so that every request for
+        // one of them gets the same copy. The handler is synchronized to keep that so.
+        private static readonly Dictionary<string, Assembly> resolved = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args)
         {
             // Only the simple name is matched, so any embedded resource ending in "Name.dll"
             // satisfies the request regardless of the version or culture asked for.
             string fileName = new AssemblyName(args.Name).Name + ".dll";
+            Assembly done;
+            if (resolved.TryGetValue(fileName, out done)) return done;
             Assembly self = Assembly.GetExecutingAssembly();
             string[] names = self.GetManifestResourceNames();
             foreach (string res in names)
@@ -208,7 +215,7 @@ namespace MysqlChart
                         // A single Read is assumed to fill the whole buffer; a partial read would
                         // leave trailing zero bytes and Assembly.Load would reject the image.
                         s.Read(data, 0, data.Length);
-                        return Assembly.Load(data);
+                        return resolved[fileName] = Assembly.Load(data);
                     }
                 }
             }

@@ -133,6 +133,19 @@ namespace MysqlChart.Tests
                 ui.Click("btnSettings");
                 Assert.Equal(Color.Red, s.Color);
                 Assert.Equal("搅拌机", ui.Get<Label>("lblChartTitle").Text);
+
+                // A colour that is not in the colour list is left empty in the grid and kept on apply.
+                s.Color = Color.FromArgb(10, 20, 30);
+                object cell = "unset";
+                ui.OnDialog = f =>
+                {
+                    ui.OnDialog = null;
+                    cell = ((DataGridView)Ui.Field(f, "dgvSeries")).Rows[0].Cells[1].Value;
+                    f.Controls.OfType<Button>().Single(b => b.Text == "应用").PerformClick();
+                };
+                ui.Click("btnSettings");
+                Assert.Null(cell);
+                Assert.Equal(Color.FromArgb(10, 20, 30), s.Color);
             }
         }
 

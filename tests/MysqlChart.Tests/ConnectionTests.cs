@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -21,6 +22,8 @@ namespace MysqlChart.Tests
                 Assert.Equal(new[] { "mixer_runtime", "quality_batch" }, Items(ui.Get<ComboBox>("cmbTable")));
                 Assert.Equal("已连接，共 2 张表", ui.Status);
                 Assert.Empty(ui.Boxes);
+                Rectangle screen = Screen.FromControl(ui.Form).WorkingArea;
+                Assert.Equal(new Point(screen.Left + (screen.Width - ui.Form.Width) / 2, screen.Top + (screen.Height - ui.Form.Height) / 2), ui.Form.Location);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace MysqlChart.Tests
@@ -39,6 +40,13 @@ namespace MysqlChart.Tests
             Assert.Contains("查询100行成功, 行数=40", r);
             Assert.Contains("5. 全表行数: 40", r);
             Assert.EndsWith("SELFTEST PASS" + Environment.NewLine, r);
+
+            // Every request for an embedded library gets the one copy loaded first.
+            MethodInfo resolve = typeof(Program).GetMethod("OnAssemblyResolve", BindingFlags.NonPublic | BindingFlags.Static);
+            object[] request = { null, new ResolveEventArgs("MySqlConnector, Version=2.0.0.0") };
+            Assembly first = (Assembly)resolve.Invoke(null, request);
+            Assert.Equal("MySqlConnector", first.GetName().Name);
+            Assert.Same(first, resolve.Invoke(null, request));
         }
 
         [Fact]

@@ -175,6 +175,15 @@ namespace MysqlChart.Tests
                 ui.Get<Button>("btnPlot").PerformClick();
                 ui.Pump(() => ui.Boxes.Count == 2);
                 Assert.Equal(new[] { "提示|请至少选择一条 Y 轴曲线列", "提示|请先选择存储表和横坐标" }, ui.Boxes);
+
+                // A failed connection is reported from the UI thread, which cross-thread checks allow.
+                ui.Boxes.Clear();
+                ui.Get<TextBox>("txtPassword").Text = "wrong";
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try { ui.Plot("mixer_runtime", "Id", "DataValue"); ui.Pump(() => ui.Boxes.Count == 1); }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
+                Assert.StartsWith("连接失败|无法连接数据库:", ui.Boxes[0]);
+                Assert.StartsWith("连接失败: ", ui.Status);
             }
         }
 
