@@ -180,7 +180,7 @@ namespace MysqlChart.Tests
                 ui.Boxes.Clear();
                 ui.Get<TextBox>("txtPassword").Text = "wrong";
                 Control.CheckForIllegalCrossThreadCalls = true;
-                try { ui.Plot("mixer_runtime", "Id", "DataValue"); ui.Pump(() => ui.Boxes.Count == 1); }
+                try { ui.Plot("mixer_runtime", "Id", "DataValue"); }
                 finally { Control.CheckForIllegalCrossThreadCalls = false; }
                 Assert.StartsWith("连接失败|无法连接数据库:", ui.Boxes[0]);
                 Assert.StartsWith("连接失败: ", ui.Status);
