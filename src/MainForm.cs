@@ -2488,7 +2488,7 @@ namespace MysqlChart
             {
                 seriesName = "bayes";
                 // 贝叶斯线性回归（先验权重 α，后验均值 = 正则化最小二乘）
-                double alpha = Math.Max(1e-6, (double)param);
+                double alpha = Math.Max(1e-6, param);
                 // Alpha is added both to the point count and to Σx², which pulls the solution
                 // toward zero weights the way ridge regression does.
                 double n2 = alpha + n; // 数据集权重 + 先验
@@ -2499,16 +2499,14 @@ namespace MysqlChart
                     sy += ys[i]; sxy += xs[i] * ys[i];
                 }
                 double denom = n2 * sx2 - sx * sx;
-                double coef = 0, bias = 0;
+                double intercept = 0, slope = 0;
                 if (Math.Abs(denom) > 1e-15)
                 {
-                    // coef is used as the intercept and bias as the slope in r = coef + bias·x
-                    // below.
-                    coef = (sy * sx2 - sx * sxy) / denom;
-                    bias = (n2 * sxy - sx * sy) / denom;
+                    intercept = (sy * sx2 - sx * sxy) / denom;
+                    slope = (n2 * sxy - sx * sy) / denom;
                 }
                 for (int i = 0; i < n; i++)
-                    r[i] = coef + bias * xs[i];
+                    r[i] = intercept + slope * xs[i];
             }
             else if (calcName == "多项式拟合 (Polyfit) (AI)")
             {
