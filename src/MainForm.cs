@@ -133,21 +133,19 @@ namespace MysqlChart
             Controls.Add(left);
 
             // ---------------- 右侧图表面板 ----------------
-            Panel right = new Panel();
+            right = new Panel();
             right.BackColor = Color.White;
             Controls.Add(right);
-            this.right = right;
 
             // ---------------- 拆分条（拖拽调整左面板宽度）----------------
-            Panel splitter = new Panel();
-            splitter.BackColor = BorderLine;
-            splitter.Cursor = Cursors.SizeWE;
-            Controls.Add(splitter);
-            splitterRef = splitter;
-            SetupSplitterDrag(splitter);
+            splitterRef = new Panel();
+            splitterRef.BackColor = BorderLine;
+            splitterRef.Cursor = Cursors.SizeWE;
+            Controls.Add(splitterRef);
+            SetupSplitterDrag(splitterRef);
             // Every form resize re-lays the left panel, splitter and chart panel.
-            Resize += (s, e) => LayoutPanels(left, right, splitter);
-            LayoutPanels(left, right, splitter);
+            Resize += (s, e) => LayoutPanels(left, right, splitterRef);
+            LayoutPanels(left, right, splitterRef);
             // Resizing the left panel re-lays its inner controls to the new width.
             left.Resize += (s, e) => LayoutLeftPanel();
 
@@ -521,13 +519,12 @@ namespace MysqlChart
             cmbCalc.SelectedIndexChanged += (s, e) => UpdateCalcParamUI();
             calcPanel.Controls.Add(cmbCalc);
 
-            Label lblCp = new Label();
-            lblCp.Text = "无参数";
-            lblCp.Location = new Point(350, 14);
-            lblCp.AutoSize = true;
-            lblCp.ForeColor = Color.FromArgb(60, 70, 80);
-            calcPanel.Controls.Add(lblCp);
-            lblCalcParam = lblCp;
+            lblCalcParam = new Label();
+            lblCalcParam.Text = "无参数";
+            lblCalcParam.Location = new Point(350, 14);
+            lblCalcParam.AutoSize = true;
+            lblCalcParam.ForeColor = Color.FromArgb(60, 70, 80);
+            calcPanel.Controls.Add(lblCalcParam);
             txtCalcParam = new TextBox();
             txtCalcParam.Text = "5";
             txtCalcParam.Location = new Point(398, 8);
