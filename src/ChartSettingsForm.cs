@@ -84,9 +84,9 @@ namespace MysqlChart
             chkXLog.Checked = area.AxisX.IsLogarithmic; pAxis.Controls.Add(chkXLog);
             chkYLog = new CheckBox(); chkYLog.Text = "纵轴使用对数刻度 (Log)"; chkYLog.Location = new Point(16, 208); chkYLog.AutoSize = true;
             chkYLog.Checked = area.AxisY.IsLogarithmic; pAxis.Controls.Add(chkYLog);
-            Label tip2 = new Label(); tip2.Text = "提示: 对数刻度要求数据均为正值"; tip2.Font = new Font("Microsoft YaHei UI", 8.5F);
-            tip2.ForeColor = Color.FromArgb(140, 150, 160); tip2.Location = new Point(16, 240); tip2.AutoSize = true;
-            pAxis.Controls.Add(tip2);
+            Label lblLogTip = new Label(); lblLogTip.Text = "提示: 对数刻度要求数据均为正值"; lblLogTip.Font = new Font("Microsoft YaHei UI", 8.5F);
+            lblLogTip.ForeColor = Color.FromArgb(140, 150, 160); lblLogTip.Location = new Point(16, 240); lblLogTip.AutoSize = true;
+            pAxis.Controls.Add(lblLogTip);
 
             // ---- 曲线样式 ----
             dgvSeries = new DataGridView();

@@ -182,13 +182,13 @@ namespace MysqlChart
 
             AddLabel(left, "主机地址:", x, y);
             txtHost = AddText(left, config.Host, x + 88, y, 132);
-            AddLabel2(left, "端口:", x + 226, y);
+            AddNarrowLabel(left, "端口:", x + 226, y);
             txtPort = AddText(left, config.Port, x + 270, y, 144);
 
             y += 36;
             AddLabel(left, "用户名:", x, y);
             txtUser = AddText(left, config.User, x + 88, y, 132);
-            AddLabel2(left, "密码:", x + 226, y);
+            AddNarrowLabel(left, "密码:", x + 226, y);
             txtPassword = AddText(left, config.Password, x + 270, y, 144, true);
 
             y += 36;
@@ -243,7 +243,7 @@ namespace MysqlChart
             cmbOrder.Items.Add("倒序 (最新在前)");
             cmbOrder.SelectedIndex = 0;
             left.Controls.Add(cmbOrder);
-            AddLabel2(left, "条数:", x + 246, y);
+            AddNarrowLabel(left, "条数:", x + 246, y);
             txtLimit = AddText(left, "2000", x + 288, y, 126);
             y += 36;
             AddLabel(left, "偏移:", x, y);
@@ -986,7 +986,7 @@ namespace MysqlChart
         }
 
         // X 列 "端口:" / Y 列 "密码:" 用的窄 label（标签窄、避免挤压输入框）
-        private void AddLabel2(Control parent, string text, int x, int y)
+        private void AddNarrowLabel(Control parent, string text, int x, int y)
         {
             Label l = new Label();
             l.Text = text;
