@@ -66,7 +66,7 @@ namespace MysqlChart
                 ConfigData cfg = ConfigData.Load(cfgPath);
                 sb.AppendLine("config: host=" + cfg.Host + " db=" + cfg.Database);
 
-                string csb = new MySqlConnectionStringBuilder
+                string connString = new MySqlConnectionStringBuilder
                 {
                     Server = cfg.Host,
                     Port = uint.Parse(cfg.Port),
@@ -77,7 +77,7 @@ namespace MysqlChart
                     ConnectionTimeout = 10
                 }.ConnectionString;
 
-                using (MySqlConnection conn = new MySqlConnection(csb))
+                using (MySqlConnection conn = new MySqlConnection(connString))
                 {
                     conn.Open();
                     sb.AppendLine("1. 连接成功");
@@ -157,7 +157,7 @@ namespace MysqlChart
                         Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
                         "config.ini");
                     ConfigData cfg = ConfigData.Load(cfgPath);
-                    string csb = new MySqlConnectionStringBuilder
+                    string connString = new MySqlConnectionStringBuilder
                     {
                         Server = cfg.Host,
                         Port = uint.Parse(cfg.Port),
@@ -166,7 +166,7 @@ namespace MysqlChart
                         CharacterSet = cfg.Charset,
                         ConnectionTimeout = 10
                     }.ConnectionString;
-                    using (MySqlConnection conn = new MySqlConnection(csb))
+                    using (MySqlConnection conn = new MySqlConnection(connString))
                     {
                         conn.Open();
                         sb.AppendLine("(无库连接成功, 服务器上数据库列表:)");
